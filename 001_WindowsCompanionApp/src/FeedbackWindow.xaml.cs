@@ -49,7 +49,7 @@ public partial class FeedbackWindow : Window
         // small screens.
         Height = Math.Min(Height, SystemParameters.WorkArea.Height - 24);
         Width = Math.Min(Width, SystemParameters.WorkArea.Width - 24);
-        Palette.Attach(Resources);
+        ((ThemePalette)Resources["Palette"]).Attach(Resources);
         SubjectText.Text = article?.Title ?? UiText.Get("FeedbackGeneral");
         if (article is not null && articleImage is not null)
         {

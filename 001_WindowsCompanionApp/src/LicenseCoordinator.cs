@@ -17,7 +17,7 @@ public sealed class LicenseCoordinator : IDisposable
     /// <summary>
     /// This placeholder is shown until the first check finishes.
     /// </summary>
-    public LicenseSnapshot Current { get; private set; } = new(AccessState.RetryNeeded, null, "Checking");
+    public LicenseSnapshot Current { get; private set; } = new(AccessState.Error, null, "Checking");
 
     public LicenseCoordinator(MainWindow window, IAppLicenseService service)
     {
@@ -55,7 +55,7 @@ public sealed class LicenseCoordinator : IDisposable
         {
             if (!_disposed)
             {
-                Apply(new LicenseSnapshot(AccessState.RetryNeeded, null, _service.IsStore ? "StoreUnavailable" : "StorageUnavailable"));
+                Apply(new LicenseSnapshot(AccessState.Error, null, _service.IsStore ? "StoreUnavailable" : "StorageUnavailable"));
             }
         }
         finally

@@ -16,7 +16,7 @@ public ScreenshotSearchWindow(IScreenRegionCapture? capture = null, IScreenshotS
     _capture = capture ?? new ScreenRegionCapture();
     _handoff = handoff ?? new ScreenshotSearchHandoff();
     InitializeComponent();
-    Palette.Attach(Resources);
+    ((ThemePalette)Resources["Palette"]).Attach(Resources);
     // Keeps the window 24 pixels inside the work area on small screens. For example, a 600-high
     // work area gives 576, not 640.
     Height = Math.Min(Height, SystemParameters.WorkArea.Height - 24);
@@ -41,7 +41,7 @@ public async Task CaptureAsync()
     SearchStatus.Text = UiText.Get("ScreenshotSearchCapturing");
     try
     {
-        var screenshot = await _capture.CaptureAsync(this, Owner, includeSelf: true);
+        var screenshot = await _capture.CaptureAsync(this, Owner, hideApp: true);
         // Null means the selection was cancelled.
         if (screenshot is null) { SearchStatus.Text = UiText.Get("ScreenshotSearchCancelled"); return; }
         Screenshot = screenshot; ScreenshotPreview.Source = screenshot;

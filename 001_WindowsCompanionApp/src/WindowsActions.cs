@@ -209,6 +209,14 @@ public static partial class WindowsActions
             "devblogs.microsoft.com" or "www.microsoft.com" or "blogs.windows.com";
 
     /// <summary>
+    /// The Shell's COM class behind IApplicationActivationManager.
+    /// </summary>
+    [ComImport, Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C")]
+    private class ApplicationActivationManager
+    {
+    }
+
+    /// <summary>
     /// PreserveSig methods return HRESULTs rather than throwing, so callers must check them.
     /// Members must stay in the interface's vtable order.
     /// </summary>

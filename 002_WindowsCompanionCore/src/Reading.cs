@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 namespace WindowsCompanion.Core;
+public sealed record ReadingEntry(string ArticleId, DateTimeOffset At);
 public sealed record ReadingSnapshot(IReadOnlyList<ReadingEntry> History, IReadOnlyList<ReadingEntry> Bookmarks);
 public sealed record ReadingResult(bool Success, ReadingSnapshot Snapshot, ReadingError? Error);
 public sealed class ReadingLibrary {
@@ -67,14 +68,14 @@ public sealed class ReadingLibrary {
     var next = change(snapshot);
     // Same instance means no change, so nothing is written.
     if(ReferenceEquals(next, snapshot)) return new(true, snapshot, null);
-    // Set before saving, so a storage failure from here on is reported as PersistenceFailed.
+    // Set before saving, so a storage failure from here on is reported as SaveFailed.
     wrote = true;
     if(filePath is not null) Save(next);
     // Updated only after a successful save, so a failed write keeps the last-read state.
     snapshot = next;
     return new(true, snapshot, null);
    } catch(FutureVersionException) { return Failure(ReadingError.NewerDataVersion); }
-   catch(Exception ex) when(IsStorageError(ex)) { return Failure(wrote ? ReadingError.PersistenceFailed : ReadingError.StorageUnavailable); }
+   catch(Exception ex) when(IsStorageError(ex)) { return Failure(wrote ? ReadingError.SaveFailed : ReadingError.StorageUnavailable); }
    finally { if(owned) mutex!.ReleaseMutex(); mutex?.Dispose(); }
   }
  }
