@@ -1,0 +1,34 @@
+namespace WindowsCompanion.Core.Tests;
+
+public sealed class FeedbackDraftTests
+{
+    [Fact]
+    public void Draft_renews_its_id_limits_images_and_snapshots_the_submission()
+    {
+        var draft = new FeedbackDraft();
+        Assert.Throws<InvalidOperationException>(() => draft.CreateSubmission(null, null, null, "1.0", "en-US"));
+
+        var id = draft.SubmissionId;
+        draft.SetReaction("helpful");
+        Assert.NotEqual(id, draft.SubmissionId);
+        // Setting the same values is no change and keeps the id.
+        id = draft.SubmissionId;
+        draft.SetReaction("helpful");
+        draft.SetMessage("");
+        Assert.Equal(id, draft.SubmissionId);
+        draft.SetMessage("The button is missing.");
+        Assert.NotEqual(id, draft.SubmissionId);
+
+        var image = new FeedbackImage([0xFF, 0xD8, 0xFF, 0xD9], 4, 3);
+        draft.Add(image);
+        draft.Add(image);
+        draft.Add(image);
+        Assert.Throws<InvalidOperationException>(() => draft.Add(image));
+
+        var submission = draft.CreateSubmission("take-a-screenshot", "Take a screenshot", "en", "1.0", "en-US");
+        Assert.Equal(draft.SubmissionId, submission.Metadata.SubmissionId);
+        draft.Remove(0);
+        Assert.NotEqual(submission.Metadata.SubmissionId, draft.SubmissionId);
+        Assert.Equal(3, submission.Images.Count);
+    }
+}
