@@ -3,7 +3,7 @@ namespace WindowsCompanion.Core.Tests;
 public sealed class FeedbackDraftTests
 {
     [Fact]
-    public void Draft_renews_its_id_limits_images_and_snapshots_the_submission()
+    public void DraftRenewsItsIdLimitsImagesAndSnapshotsTheSubmission()
     {
         var draft = new FeedbackDraft();
         Assert.Throws<InvalidOperationException>(() => draft.CreateSubmission(null, null, null, "1.0", "en-US"));

@@ -9,7 +9,7 @@ public sealed class ReadingLibraryTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
-    public void History_and_bookmarks_survive_a_new_instance()
+    public void HistoryAndBookmarksSurviveANewInstance()
     {
         var library = new ReadingLibrary(FilePath);
         Assert.True(library.RecordVisit("take-a-screenshot").Success);
@@ -30,7 +30,7 @@ public sealed class ReadingLibraryTests : IDisposable
     }
 
     [Fact]
-    public void Invalid_id_newer_version_and_damaged_file_fail_and_write_nothing()
+    public void InvalidIdNewerVersionAndDamagedFileFailAndWriteNothing()
     {
         Assert.Equal(ReadingError.InvalidArticle, new ReadingLibrary(FilePath).RecordVisit("Not An Id").Error);
         Assert.False(File.Exists(FilePath));
