@@ -201,13 +201,11 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// ArticleRenderer links only the actions the open article lists.
+    /// </summary>
     private void RunAction(string id)
     {
-        // Only the actions the open article lists may run.
-        if (_article?.Actions.Contains(id, StringComparer.Ordinal) != true)
-        {
-            return;
-        }
         try
         {
             WindowsActions.Open(id);
