@@ -58,7 +58,7 @@ public sealed class WindowPreferences
             virtualScreen.Contains(new Rect(Left, Top, 120, 40)))
         {
             window.Left = Math.Clamp(Left, virtualScreen.Left, virtualScreen.Right - 120);
-            window.Top = Math.Clamp(Top, virtualScreen.Top, virtualScreen.Bottom - 80);
+            window.Top = Math.Clamp(Top, virtualScreen.Top, virtualScreen.Bottom - 40);
         }
         else
         {
