@@ -16,7 +16,7 @@ public class HelpContentTests
         {
             directory = directory.Parent!;
         }
-        return Path.Combine(directory.FullName, "001_WindowsCompanionApp", "Content");
+        return Path.Combine(directory.FullName, "WindowsCompanion.App", "Content");
     }
 
     [Theory]
