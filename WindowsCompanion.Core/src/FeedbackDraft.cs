@@ -42,7 +42,7 @@ public sealed class FeedbackDraft
         }
 
         // Setting the same value keeps the current id.
-        if (!(Reaction == value))
+        if (Reaction != value)
         {
             Reaction = value;
             Changed();
@@ -52,12 +52,12 @@ public sealed class FeedbackDraft
     public void SetMessage(string value)
     {
         ArgumentNullException.ThrowIfNull(value);
-        if (value.Length > 2000)
+        if (value.Length > FeedbackLimits.MessageLength)
         {
             throw new ArgumentException("Message is too long.");
         }
 
-        if (!(Message == value))
+        if (Message != value)
         {
             Message = value;
             Changed();
@@ -67,8 +67,7 @@ public sealed class FeedbackDraft
     public void Add(FeedbackImage image)
     {
         ArgumentNullException.ThrowIfNull(image);
-        // Three attachments at most, matching FeedbackLimits.Images.
-        if (_images.Count >= 3)
+        if (_images.Count >= FeedbackLimits.Images)
         {
             throw new InvalidOperationException("Attachment limit reached.");
         }

@@ -1,8 +1,7 @@
 namespace WindowsCompanion.Core;
 
 /// <summary>
-/// Shared caps; FeedbackImage and FeedbackDraft repeat these values as literals, so change them
-/// together.
+/// Shared caps of the feedback model, the feedback window and its screen capture.
 /// </summary>
 public static class FeedbackLimits
 {
@@ -25,7 +24,7 @@ public static class FeedbackLimits
     /// </summary>
     public static bool IsReaction(string? value)
     {
-        if (!(value == "helpful") && !(value == "not-working"))
+        if (value != "helpful" && value != "not-working")
         {
             return value == "unclear";
         }

@@ -31,4 +31,21 @@ public sealed class FeedbackDraftTests
         Assert.NotEqual(submission.Metadata.SubmissionId, draft.SubmissionId);
         Assert.Equal(3, submission.Images.Count);
     }
+
+    [Theory]
+    [InlineData(4, 6000, 4000, true)]
+    [InlineData(3, 1, 1, false)]
+    [InlineData(FeedbackLimits.ImageBytes + 1, 1, 1, false)]
+    [InlineData(4, 0, 1, false)]
+    [InlineData(4, 1, FeedbackLimits.ImageDimension + 1, false)]
+    [InlineData(4, 8192, 8192, false)]
+    public void ImageTakesOnlyJpegDataWithinTheLimits(int length, int width, int height, bool valid)
+    {
+        var jpeg = new byte[length];
+        jpeg[0] = 0xFF;
+        jpeg[1] = 0xD8;
+        var exception = Record.Exception(() => new FeedbackImage(jpeg, width, height));
+        Assert.True(valid ? exception is null : exception is ArgumentException);
+        Assert.Throws<ArgumentException>(() => new FeedbackImage([0xFF, 0xD9, 0xFF, 0xD9], 1, 1));
+    }
 }
