@@ -52,7 +52,7 @@ private static void AddInlines(Paragraph paragraph,string text,Func<string,Gloss
             var id=match.Groups[3].Value;
             // Blank link text never makes a link. An action link is live only if its id is in
             // SafeActions.Ids and in allowedActions (ordinal match), and a handler exists.
-            var exists=string.IsNullOrWhiteSpace(match.Groups[1].Value)?false:kind=="term"?findTerm(id)!=null:kind=="article"?findArticle(id)!=null:kind=="action"&&SafeActions.Ids.Contains(id)&&allowedActions?.Contains(id,StringComparer.Ordinal)==true&&openAction!=null;
+            var exists=!string.IsNullOrWhiteSpace(match.Groups[1].Value)&&(kind=="term"?findTerm(id)!=null:kind=="article"?findArticle(id)!=null:kind=="action"&&SafeActions.Ids.Contains(id)&&allowedActions?.Contains(id,StringComparer.Ordinal)==true&&openAction!=null);
             // Print output never contains hyperlinks, and unresolved targets keep only their
             // visible text.
             if(!exists||forPrint)

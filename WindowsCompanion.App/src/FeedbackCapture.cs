@@ -17,7 +17,7 @@ public sealed class FeedbackCapture:IFeedbackCapture
     {
         // Images over 8192 pixels on a side, or over 24 million pixels, are rejected before any
         // encoding work.
-        if(source.PixelWidth>8192||source.PixelHeight>8192||(long)source.PixelWidth*source.PixelHeight>24_000_000)
+        if(source.PixelWidth>FeedbackLimits.ImageDimension||source.PixelHeight>FeedbackLimits.ImageDimension||(long)source.PixelWidth*source.PixelHeight>FeedbackLimits.ImagePixels)
             throw new InvalidOperationException(UiText.Get("FeedbackCaptureTooLarge"));
         // JPEG quality steps down until the output fits 2 MiB (2,097,152 bytes). If even quality
         // 65 is too large, this throws.
@@ -27,7 +27,7 @@ public sealed class FeedbackCapture:IFeedbackCapture
             encoder.Frames.Add(BitmapFrame.Create(source));
             using var stream=new MemoryStream();
             encoder.Save(stream);
-            if(stream.Length<=2_097_152)
+            if(stream.Length<=FeedbackLimits.ImageBytes)
                 return new FeedbackImage(stream.ToArray(),source.PixelWidth,source.PixelHeight);
         }
         throw new InvalidOperationException(UiText.Get("FeedbackCaptureTooLarge"));

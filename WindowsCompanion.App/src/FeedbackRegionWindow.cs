@@ -124,7 +124,7 @@ internal static class ScreenPixels
         {
             if (screen == IntPtr.Zero || (memory = CreateCompatibleDC(screen)) == 0 || (bitmap = CreateCompatibleBitmap(screen, bounds.Width, bounds.Height)) == 0) throw new Win32Exception();
             old = SelectObject(memory, bitmap);
-            if (old == 0 || old == new IntPtr(-1) || !BitBlt(memory, 0, 0, bounds.Width, bounds.Height, screen, bounds.X, bounds.Y, unchecked((uint)0x40CC0020))) throw new Win32Exception();
+            if (old == 0 || old == new IntPtr(-1) || !BitBlt(memory, 0, 0, bounds.Width, bounds.Height, screen, bounds.X, bounds.Y, 0x40CC0020)) throw new Win32Exception();
             var raw = Imaging.CreateBitmapSourceFromHBitmap(bitmap, 0, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             // Checked arithmetic throws on overflow instead of allocating a wrapped size.
             var stride = checked(raw.PixelWidth * 4); var converted = new FormatConvertedBitmap(raw, PixelFormats.Bgr32, null, 0); var pixels = new byte[checked(stride * raw.PixelHeight)]; converted.CopyPixels(pixels, stride, 0);

@@ -99,8 +99,8 @@ public partial class FeedbackWindow : Window
             return;
         }
         _draft.SetMessage(MessageInput.Text);
-        // The 2000 matches MaxLength on MessageInput, so the count cannot exceed it.
-        CharacterCount.Text = UiText.Format("FeedbackCharacterCount", MessageInput.Text.Length, 2000);
+        // MessageLength matches MaxLength on MessageInput, so the count cannot exceed it.
+        CharacterCount.Text = UiText.Format("FeedbackCharacterCount", MessageInput.Text.Length, FeedbackLimits.MessageLength);
     }
 
     private void RefreshState()
@@ -111,7 +111,7 @@ public partial class FeedbackWindow : Window
         CaptureOptions.Visibility = _review ? Visibility.Collapsed : Visibility.Visible;
         CaptureOptions.IsEnabled = !busy;
         // The three-image limit must stay in step with the check in CaptureImage.
-        AddImageButton.IsEnabled = !busy && _draft.Images.Count < 3;
+        AddImageButton.IsEnabled = !busy && _draft.Images.Count < FeedbackLimits.Images;
         SubmitButton.IsEnabled = !busy && _draft.CanSend;
         SubmitButton.Content = UiText.Get(_review ? "FeedbackSend" : "FeedbackReview");
         BackToEditButton.Visibility = _review ? Visibility.Visible : Visibility.Collapsed;
@@ -120,7 +120,7 @@ public partial class FeedbackWindow : Window
         CloseButton.IsEnabled = !_capturing;
         CloseButton.Content = UiText.Get(_sending is null ? "FeedbackClose" : "FeedbackCancelSend");
         ReviewBox.Visibility = _review ? Visibility.Visible : Visibility.Collapsed;
-        CharacterCount.Text = UiText.Format("FeedbackCharacterCount", _draft.Message.Length, 2000);
+        CharacterCount.Text = UiText.Format("FeedbackCharacterCount", _draft.Message.Length, FeedbackLimits.MessageLength);
         RenderImages();
     }
 
@@ -248,7 +248,7 @@ public partial class FeedbackWindow : Window
     {
         // Here && binds tighter than ||, so the three-image limit blocks only additions. A retake
         // still works when the draft holds three images.
-        if (_capturing || _review || _sending is not null || replace is null && _draft.Images.Count >= 3)
+        if (_capturing || _review || _sending is not null || replace is null && _draft.Images.Count >= FeedbackLimits.Images)
         {
             return;
         }

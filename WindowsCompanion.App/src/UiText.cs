@@ -18,7 +18,7 @@ public static class UiText
     /// </summary>
     public static string Get(string key, CultureInfo? culture = null) =>
         key == "ProductName"
-            ? "できない！Windows"
+            ? DistributionInfo.ProductName
             : Resources.GetString(key, culture ?? CultureInfo.CurrentUICulture)
                 ?? throw new MissingManifestResourceException("Missing UI resource: " + key);
 
