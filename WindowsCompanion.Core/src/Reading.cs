@@ -146,8 +146,9 @@ public sealed class ReadingLibrary {
    File.Move(temp, filePath!, true);
   } finally { try { File.Delete(temp); } catch(Exception ex) when(ex is IOException or UnauthorizedAccessException) { } }
  }
+ private sealed class FutureVersionException : IOException { }
  /// <summary>
  /// Copies into arrays so later changes to the sources don't reach the snapshot.
  /// </summary>
- private sealed class FutureVersionException : IOException { } private static ReadingSnapshot Freeze(IEnumerable<ReadingEntry> history, IEnumerable<ReadingEntry> bookmarks) => new(Array.AsReadOnly(history.ToArray()), Array.AsReadOnly(bookmarks.ToArray()));
+ private static ReadingSnapshot Freeze(IEnumerable<ReadingEntry> history, IEnumerable<ReadingEntry> bookmarks) => new(Array.AsReadOnly(history.ToArray()), Array.AsReadOnly(bookmarks.ToArray()));
 }
